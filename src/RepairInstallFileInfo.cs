@@ -1,0 +1,188 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Data.SQLite;
+using System.Diagnostics;
+using System.Threading;
+using System.Windows.Forms;
+using System.IO;
+using Microsoft.Win32;
+using System.Runtime.InteropServices;
+
+namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
+{
+    /// <summary>
+    /// Repair mode: deletes the local file-information databases and rebuilds them from the CP- and
+    /// KB- patch description files.
+    /// </summary>
+    public class RepairInstallFileInfo
+    {
+
+        [DllImportAttribute("Kernel32.dll", SetLastError = true)]
+        public static extern bool Wow64DisableWow64FsRedirection(ref IntPtr ptr);
+
+        [DllImportAttribute("Kernel32.dll", SetLastError = true)]
+        public static extern bool Wow64RevertWow64FsRedirection(IntPtr ptr);
+        AddAllPatchFileInfos m_addFileInfos = new AddAllPatchFileInfos();
+        string m_mypathfilepath = AddAllPatchFileInfos.GetU8softroot() + "\\Admin\\MyPatchFileInfo.db";
+        /// <summary>
+        ///U8安装路径下SmartClient中保存着安装方案的安装文件的信息
+        /// </summary>
+        string m_setuppathfile = AddAllPatchFileInfos.GetU8softroot() + "\\SmartClient\\InstallFiles.db";
+
+        //修复智能客户端数据库的路径
+        string m_myNotIntercept = AddAllPatchFileInfos.GetU8softroot() + "\\SmartClient\\InstalledState.db";
+        string m_myPatchInstalledInfos = AddAllPatchFileInfos.GetU8softroot() + "\\SmartClient\\PatchInstalledInfos.db";
+        string m_myPatchMachineRecordInfo = AddAllPatchFileInfos.GetU8softroot() + "\\SmartClient\\PatchMachineRecordInfo.db";
+        ///UFIDA\U8\U8EnterpriseEdition\3rdPrograms\UFFileInformation
+        string m_UFFileInformationXml = AddAllPatchFileInfos.GetU8softroot() + "\\3rdPrograms\\UFFileInformation";
+        /// <summary>
+        /// 数据库恢复的方式
+        /// </summary>
+        public void DeleteAndReAddFilinfo()
+        {
+            // Waits up to 300000 ms (5 minutes) retrying every 5 seconds while the file is locked.
+            DeleteFileWaitTimeInterVal(m_myPatchMachineRecordInfo, 300000);
+            Boolean isclient = AddAllPatchFileInfos.IsOnlyClient();
+            // Client-only machines skip the rebuild; their repair happens in
+            // ClientProductUpdateRepair.
+            if (isclient)
+            {
+            }
+            else
+            {
+                #region  记录文件全信息的数据库
+                if (File.Exists(m_mypathfilepath))
+                {
+                    // Clearing attributes first lets File.Delete succeed on read-only files.
+                    File.SetAttributes(m_mypathfilepath, FileAttributes.Normal);
+                    File.Delete(m_mypathfilepath);
+                }
+                #endregion
+
+                #region 删除机器记录数据库
+                if (File.Exists(m_myPatchMachineRecordInfo))
+                {
+                    File.SetAttributes(m_myPatchMachineRecordInfo, FileAttributes.Normal);
+                    File.Delete(m_myPatchMachineRecordInfo);
+                }
+                #endregion
+
+
+                List<string> allPresatchXmlFileNames = new List<string>();
+                // Only the top folder is searched; CP files are imported before KB files.
+                string[] cpFiles = Directory.GetFiles(m_UFFileInformationXml, "CP-*.xml", SearchOption.TopDirectoryOnly);
+                string[] kbFiles = Directory.GetFiles(m_UFFileInformationXml, "KB-*.xml", SearchOption.TopDirectoryOnly);
+                foreach (string aCPFile in cpFiles)
+                {
+                    if (File.Exists(aCPFile) && !allPresatchXmlFileNames.Contains(aCPFile))
+                    {
+                        allPresatchXmlFileNames.Add(aCPFile);
+                    }
+                }
+                foreach (string aKBFile in kbFiles)
+                {
+                    if (File.Exists(aKBFile) && !allPresatchXmlFileNames.Contains(aKBFile))
+                    {
+                        allPresatchXmlFileNames.Add(aKBFile);
+                    }
+                }
+                foreach (string aPath in allPresatchXmlFileNames)
+                {
+                    //智能客户端设置
+                    Program.isimportSmartClient = false;
+                    string aFileName = Path.GetFileName(aPath);
+                    // Strips the four-character ".xml" extension to get the patch name, e.g.
+                    // "CP-1.xml" becomes "CP-1".
+                    string m_FileNameNoExtension = aFileName.Substring(0, aFileName.Length - ".xml".Length);
+                    ThreadPool.QueueUserWorkItem(new WaitCallback(o => { Program.WriteWaitMessage(m_FileNameNoExtension); }));
+                    m_addFileInfos.ProgramGetFilinfo(m_FileNameNoExtension);
+                    m_addFileInfos.GetAllIncreaseFileInfo(m_FileNameNoExtension);
+                    m_addFileInfos.GetAllInterFaceChangeFileInfo(m_FileNameNoExtension);
+                    m_addFileInfos.ProgramGetSmartClientFilinfo(m_FileNameNoExtension);
+                    // Not reached if an import throws, so the exception leaves the progress writer
+                    // running.
+                    Program.isimportSmartClient = true;
+                }
+
+                // The smart-client description is applied after all patches are imported.
+                string aU8softSmart_xml = m_UFFileInformationXml + "\\U8ERP-SmartClient.xml";
+                if (File.Exists(aU8softSmart_xml))
+                {
+                    m_addFileInfos.UpdateSmartclientTable(aU8softSmart_xml);
+                }
+
+            }
+        }
+        /// <summary>
+        /// 等待文件删除，在指定时间后就删除成功
+        /// </summary>
+        /// <param name="FilePath">文件路径</param>
+        /// <param name="TimeSunBreakInterVal">时间毫秒数</param>
+        private void DeleteFileWaitTimeInterVal(string FilePath, int TimeSunBreakInterVal)
+        {
+            Boolean ifexistsDeleteFile = false;
+            int aTimeSunBreakInterVal = TimeSunBreakInterVal;
+            int tmptiemstep = 0;
+            do
+            {
+                try
+                {
+                    // Works on m_mypathfilepath, not on the FilePath argument.
+                    if (File.Exists(m_mypathfilepath))
+                    {
+                        File.SetAttributes(m_mypathfilepath, FileAttributes.Normal);
+                        File.Delete(m_mypathfilepath);
+                        ifexistsDeleteFile = true;
+                    }
+                    else
+                    {
+                        ifexistsDeleteFile = true;
+                    }
+                }
+                catch (System.Exception ex)
+                {
+                    ifexistsDeleteFile = false;
+                    tmptiemstep = tmptiemstep + 5000;
+                    Debug.WriteLine("DeleteFileWaitTimeInterVal" + ex.Message.ToString());
+                    Thread.Sleep(5000);
+                    // With 300000 the loop ends after 61 failed attempts, once 305000 exceeds the
+                    // limit.
+                    if (aTimeSunBreakInterVal < tmptiemstep)
+                    {
+                        ifexistsDeleteFile = true;
+                    }
+                }
+            } while (!ifexistsDeleteFile);
+        }
+
+
+        /// <summary>
+        /// 对客户端的smartclient时间修复
+        /// </summary>
+        public void ClientProductUpdateRepair()
+        {
+            //版本升级的时候，如果是纯客户端的时候，那么需要添加一个Guid到表
+            Boolean isclient = AddAllPatchFileInfos.IsOnlyClient();
+            //客户端的升级
+            if (isclient)
+            {
+                //清空表的操作,先清空数据库，然后添加补丁的服务器名称
+                if (File.Exists(m_myPatchInstalledInfos))
+                {
+                    File.SetAttributes(m_myPatchInstalledInfos, FileAttributes.Normal);
+                    File.Delete(m_myPatchInstalledInfos);
+                }
+
+                if (File.Exists(m_myPatchMachineRecordInfo))
+                {
+                    File.SetAttributes(m_myPatchMachineRecordInfo, FileAttributes.Normal);
+                    File.Delete(m_myPatchMachineRecordInfo);
+                }
+                //重新得到智能恢复安装的时间
+                m_addFileInfos.AddSmartClientGuid();
+            }
+
+        }
+    }
+}
