@@ -128,11 +128,10 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
             {
                 try
                 {
-                    // Works on m_mypathfilepath, not on the FilePath argument.
-                    if (File.Exists(m_mypathfilepath))
+                    if (File.Exists(FilePath))
                     {
-                        File.SetAttributes(m_mypathfilepath, FileAttributes.Normal);
-                        File.Delete(m_mypathfilepath);
+                        File.SetAttributes(FilePath, FileAttributes.Normal);
+                        File.Delete(FilePath);
                         ifexistsDeleteFile = true;
                     }
                     else

@@ -141,6 +141,21 @@ namespace SetPatchInfoToSqlLite.Tests
         }
 
         [Fact]
+        public void RepairOnClientKeepsFileInfoAndRenewsTheInstalledGuid()
+        {
+            Install("16.000 client");
+            Rows(FileInfoDb, "CREATE TABLE PatchFileInfo (PatchName, Name, Path, Version); INSERT INTO PatchFileInfo VALUES (@p0, @p0, @p0, @p0)", "kept");
+            Rows(InstalledInfosDb, "CREATE TABLE PatchInstalledInfos (Guid, MachineName, InstallTime); INSERT INTO PatchInstalledInfos VALUES (@p0, @p0, @p0)", "known");
+            File.WriteAllText(MachineRecordDb, "");
+            Assert.Equal(0, Run(""));
+            Assert.Equal(new[] { "kept|kept" }, Names("PatchFileInfo"));
+            Assert.False(File.Exists(MachineRecordDb));
+            List<string> guids = Rows(InstalledInfosDb, "SELECT Guid FROM PatchInstalledInfos");
+            Assert.Single(guids);
+            Assert.NotEqual("known", guids[0]);
+        }
+
+        [Fact]
         public void StartingTwiceKeepsOneGuidAndOneSetOfRows()
         {
             Install();
