@@ -24,7 +24,7 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
         string m_UFFileInformationXml = GetU8softroot() + "\\3rdPrograms\\UFFileInformation";
 
         /// <summary>
-        /// U8安装路径
+        /// 安装路径：CurrentInstPath 的默认值
         /// </summary>
         public static string GetU8softroot()
         {
