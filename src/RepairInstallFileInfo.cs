@@ -96,13 +96,20 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
                     // "CP-1.xml" becomes "CP-1".
                     string m_FileNameNoExtension = aFileName.Substring(0, aFileName.Length - ".xml".Length);
                     ThreadPool.QueueUserWorkItem(new WaitCallback(o => { Program.WriteWaitMessage(m_FileNameNoExtension); }));
-                    m_addFileInfos.ProgramGetFilinfo(m_FileNameNoExtension);
-                    m_addFileInfos.GetAllIncreaseFileInfo(m_FileNameNoExtension);
-                    m_addFileInfos.GetAllInterFaceChangeFileInfo(m_FileNameNoExtension);
-                    m_addFileInfos.ProgramGetSmartClientFilinfo(m_FileNameNoExtension);
-                    // Not reached if an import throws, so the exception leaves the progress writer
-                    // running.
-                    Program.isimportSmartClient = true;
+                    // A patch that fails to import is skipped so the other patches are still rebuilt.
+                    try
+                    {
+                        m_addFileInfos.ProgramGetFilinfo(m_FileNameNoExtension);
+                        m_addFileInfos.GetAllIncreaseFileInfo(m_FileNameNoExtension);
+                        m_addFileInfos.GetAllInterFaceChangeFileInfo(m_FileNameNoExtension);
+                        m_addFileInfos.ProgramGetSmartClientFilinfo(m_FileNameNoExtension);
+                        Program.isimportSmartClient = true;
+                    }
+                    catch (Exception ex)
+                    {
+                        Program.isimportSmartClient = true;
+                        Debug.WriteLine("DeleteAndReAddFilinfo::" + m_FileNameNoExtension + " " + ex.Message.ToString());
+                    }
                 }
 
                 // The smart-client description is applied after all patches are imported.

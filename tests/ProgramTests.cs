@@ -141,6 +141,16 @@ namespace SetPatchInfoToSqlLite.Tests
         }
 
         [Fact]
+        public void RepairSkipsABrokenPatchAndRebuildsTheOthers()
+        {
+            Install();
+            File.WriteAllText(Path.Combine(Root, "3rdPrograms", "UFFileInformation", "CP-1.xml"), "<PatchFileInfo>");
+            Assert.Equal(0, Run(""));
+            Assert.Equal(new[] { "KB-1|UFGL.dll", "KB-1|UFAP.dll" }, Names("PatchFileInfo"));
+            Assert.Equal(SmartClientXmlRows, Names("SmartClientFileInfo").Skip(2));
+        }
+
+        [Fact]
         public void RepairOnClientKeepsFileInfoAndRenewsTheInstalledGuid()
         {
             Install("16.000 client");
