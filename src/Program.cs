@@ -36,8 +36,8 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
             string m_pathnamespid = "";
             if (args.Length >= 2)
             {
-                m_pathnamespid = args[1].ToString().Trim();
-                m_install = args[0].ToString().Trim();
+                m_pathnamespid = args[1].Trim();
+                m_install = args[0].Trim();
                 if (m_install == "-install")
                 {
                     GetFileInfoAllInfos(m_pathnamespid);
@@ -46,26 +46,24 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
             }
             foreach (string argument in args)
             {
-                // Only "/patchallfile" is compared case-insensitively on both sides; the other
-                // switches rely on the argument being lowered.
-                if (argument.ToLower().ToString().Trim().ToLower() == "/patchallfile".ToLower())
+                if (argument.ToLower().Trim() == "/patchallfile")
                 {
                     m_patchallfile = "/patchallfile";
                 }
-                else if (argument.ToLower().ToString().Trim() == "/patchincrease")
+                else if (argument.ToLower().Trim() == "/patchincrease")
                 {
                     m_patchincrease = "patchincrease";
                 }
 
-                else if (argument.ToLower().ToString().Trim() == "/interfacechange")
+                else if (argument.ToLower().Trim() == "/interfacechange")
                 {
                     m_interfacechange = "interfacechange";
                 }
-                else if (argument.ToLower().ToString().Trim() == "/smartclient")
+                else if (argument.ToLower().Trim() == "/smartclient")
                 {
                     m_smartclient = "smartclient";
                 }
-                else if (argument.ToLower().ToString().Trim() == "-install")
+                else if (argument.ToLower().Trim() == "-install")
                 {
                     // Sets "install" without the dash, so this branch is reached only when
                     // "-install" is not the first of two arguments.
@@ -115,7 +113,7 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
                     // Set before the message box so the progress writer stops even when the import
                     // throws.
                     isimportSmartClient = true;
-                    MessageBox.Show("安装失败，请卸载重装!" + Environment.NewLine + "错误原因：" + ex.Message.ToString());
+                    MessageBox.Show("安装失败，请卸载重装!" + Environment.NewLine + "错误原因：" + ex.Message);
                 }
             }
             else //默认是修复方式 /OnlyAddatch
@@ -142,7 +140,7 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
                 }
                 catch (System.Exception ex)
                 {
-                    Debug.WriteLine("GetFileInfoAllInfos::" + ex.Message.ToString());
+                    Debug.WriteLine("GetFileInfoAllInfos::" + ex.Message);
                 }
             }
             try
@@ -160,7 +158,7 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
             catch (Exception ex)
             {
                 isimportSmartClient = true;
-                Debug.WriteLine("智能安装文件信息:" + ex.Message.ToString());
+                Debug.WriteLine("智能安装文件信息:" + ex.Message);
             }
             try
             {
@@ -221,7 +219,7 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Debug.WriteLine("16.0自动备份问题修复，修改U8TaskService.xml和U8TaskService.exe.config author by devuser" + ex.Message.ToString());
+                System.Diagnostics.Debug.WriteLine("16.0自动备份问题修复，修改U8TaskService.xml和U8TaskService.exe.config author by devuser" + ex.Message);
             }
         }
         //执行提示的延时

@@ -108,7 +108,7 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
                     catch (Exception ex)
                     {
                         Program.isimportSmartClient = true;
-                        Debug.WriteLine("DeleteAndReAddFilinfo::" + m_FileNameNoExtension + " " + ex.Message.ToString());
+                        Debug.WriteLine("DeleteAndReAddFilinfo::" + m_FileNameNoExtension + " " + ex.Message);
                     }
                 }
 
@@ -150,7 +150,7 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
                 {
                     ifexistsDeleteFile = false;
                     tmptiemstep = tmptiemstep + 5000;
-                    Debug.WriteLine("DeleteFileWaitTimeInterVal" + ex.Message.ToString());
+                    Debug.WriteLine("DeleteFileWaitTimeInterVal" + ex.Message);
                     Thread.Sleep(5000);
                     // With 300000 the loop ends after 61 failed attempts, once 305000 exceeds the
                     // limit.
