@@ -74,38 +74,33 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
             // ignored even if also given.
             if (m_patchallfile == "/patchallfile")
             {
-                AddAllPatchFileInfos addFileInfos1 = new AddAllPatchFileInfos();
-                addFileInfos1.ProgramGetFilinfo(m_pathnamespid);
+                addFileInfos.ProgramGetFilinfo(m_pathnamespid);
             }
             else if (m_patchincrease == "patchincrease")
             {
-                AddAllPatchFileInfos addFileInfos2 = new AddAllPatchFileInfos();
-                addFileInfos2.GetAllIncreaseFileInfo(m_pathnamespid);
+                addFileInfos.GetAllIncreaseFileInfo(m_pathnamespid);
             }
             else if (m_interfacechange == "interfacechange")
             {
-                AddAllPatchFileInfos addFileInfos3 = new AddAllPatchFileInfos();
-                addFileInfos3.GetAllInterFaceChangeFileInfo(m_pathnamespid);
+                addFileInfos.GetAllInterFaceChangeFileInfo(m_pathnamespid);
             }
             else if (m_smartclient == "smartclient")
             {
-                AddAllPatchFileInfos addFileInfos4 = new AddAllPatchFileInfos();
-                addFileInfos4.ProgramGetSmartClientFilinfo(m_pathnamespid);
+                addFileInfos.ProgramGetSmartClientFilinfo(m_pathnamespid);
             }
             else if (m_install == "install")
             {
-                AddAllPatchFileInfos addFileInfos5 = new AddAllPatchFileInfos();
-                addFileInfos5.AddSmartClientGuid();
+                addFileInfos.AddSmartClientGuid();
                 try
                 {
                     // The progress writer loops until isimportSmartClient is true, so that flag
                     // must be set on both success and failure or the background writer keeps
                     // printing.
                     ThreadPool.QueueUserWorkItem(new WaitCallback(o => { WriteWaitMessage(m_pathnamespid); }));
-                    addFileInfos5.ProgramGetFilinfo(m_pathnamespid);
-                    addFileInfos5.GetAllIncreaseFileInfo(m_pathnamespid);
-                    addFileInfos5.GetAllInterFaceChangeFileInfo(m_pathnamespid);
-                    addFileInfos5.ProgramGetSmartClientFilinfo(m_pathnamespid);
+                    addFileInfos.ProgramGetFilinfo(m_pathnamespid);
+                    addFileInfos.GetAllIncreaseFileInfo(m_pathnamespid);
+                    addFileInfos.GetAllInterFaceChangeFileInfo(m_pathnamespid);
+                    addFileInfos.ProgramGetSmartClientFilinfo(m_pathnamespid);
                     isimportSmartClient = true;
                 }
                 catch (Exception ex)
@@ -129,14 +124,14 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
         /// </summary>
         private static void GetFileInfoAllInfos(string m_pathnamespid)
         {
-            AddAllPatchFileInfos addFileInfos5 = new AddAllPatchFileInfos();
+            AddAllPatchFileInfos addFileInfos = new AddAllPatchFileInfos();
             Boolean isclient = AddAllPatchFileInfos.IsOnlyClient();
             if (!isclient)
             {
                 try
                 {
                     // A failure here is only logged so the file import below still runs.
-                    addFileInfos5.UpdatemartClientFilinfo();
+                    addFileInfos.UpdatemartClientFilinfo();
                 }
                 catch (System.Exception ex)
                 {
@@ -146,13 +141,13 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
             try
             {
                 ThreadPool.QueueUserWorkItem(new WaitCallback(o => { WriteWaitMessage(m_pathnamespid); }));
-                addFileInfos5.CopySys64ToSys32();
+                addFileInfos.CopySys64ToSys32();
 
                 //智能安装
-                addFileInfos5.ProgramGetFilinfo(m_pathnamespid);
-                addFileInfos5.GetAllIncreaseFileInfo(m_pathnamespid);
-                addFileInfos5.GetAllInterFaceChangeFileInfo(m_pathnamespid);
-                addFileInfos5.ProgramGetSmartClientFilinfo(m_pathnamespid);
+                addFileInfos.ProgramGetFilinfo(m_pathnamespid);
+                addFileInfos.GetAllIncreaseFileInfo(m_pathnamespid);
+                addFileInfos.GetAllInterFaceChangeFileInfo(m_pathnamespid);
+                addFileInfos.ProgramGetSmartClientFilinfo(m_pathnamespid);
                 isimportSmartClient = true;
             }
             catch (Exception ex)
