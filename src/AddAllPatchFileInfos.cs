@@ -16,7 +16,7 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
         //安装信息的注册表路径
         const string m_installKey = @"SOFTWARE\SelsaRo\WF\V8.700\Install";
         //记录文件全信息的数据库
-        string m_mypathfilepath = GetU8softroot() + "\\Admin\\MyPatchFileInfo.db";
+        string m_myPatchFileInfo = GetU8softroot() + "\\Admin\\MyPatchFileInfo.db";
         //智能客户端的安装文件信息
         string m_setuppathfile = GetU8softroot() + "\\SmartClient\\InstallFiles.db";
         string m_myPatchInstalledInfos = GetU8softroot() + "\\SmartClient\\PatchInstalledInfos.db";
@@ -40,24 +40,24 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
         }
 
         //补丁的全部文件
-        public void ProgramGetFilinfo(string m_pathnamespid)
+        public void ProgramGetFilinfo(string m_patchName)
         {
-            ImportPatchFiles(m_UFFileInformationXml + "\\" + m_pathnamespid + ".xml", "AllFiles", m_mypathfilepath, "PatchFileInfo");
+            ImportPatchFiles(m_UFFileInformationXml + "\\" + m_patchName + ".xml", "AllFiles", m_myPatchFileInfo, "PatchFileInfo");
         }
         //补丁的增量文件
-        public void GetAllIncreaseFileInfo(string m_pathnamespid)
+        public void GetAllIncreaseFileInfo(string m_patchName)
         {
-            ImportPatchFiles(m_UFFileInformationXml + "\\" + m_pathnamespid + ".xml", "IncreaseFiles", m_mypathfilepath, "PatchIncreaseFileInfo");
+            ImportPatchFiles(m_UFFileInformationXml + "\\" + m_patchName + ".xml", "IncreaseFiles", m_myPatchFileInfo, "PatchIncreaseFileInfo");
         }
         //补丁中接口改变的文件
-        public void GetAllInterFaceChangeFileInfo(string m_pathnamespid)
+        public void GetAllInterFaceChangeFileInfo(string m_patchName)
         {
-            ImportPatchFiles(m_UFFileInformationXml + "\\" + m_pathnamespid + ".xml", "InterfaceChangeFiles", m_mypathfilepath, "PatchInterfaceChangeFileInfo");
+            ImportPatchFiles(m_UFFileInformationXml + "\\" + m_patchName + ".xml", "InterfaceChangeFiles", m_myPatchFileInfo, "PatchInterfaceChangeFileInfo");
         }
         //补丁中智能客户端的文件
-        public void ProgramGetSmartClientFilinfo(string m_pathnamespid)
+        public void ProgramGetSmartClientFilinfo(string m_patchName)
         {
-            ImportPatchFiles(m_UFFileInformationXml + "\\" + m_pathnamespid + ".xml", "SmartClientFiles", m_setuppathfile, "SmartClientFileInfo");
+            ImportPatchFiles(m_UFFileInformationXml + "\\" + m_patchName + ".xml", "SmartClientFiles", m_setuppathfile, "SmartClientFileInfo");
         }
         //把智能客户端描述文件的文件信息导入智能客户端的表
         public void UpdateSmartclientTable(string aU8softSmart_xml)
@@ -65,7 +65,7 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
             ImportPatchFiles(aU8softSmart_xml, "SmartClientFiles", m_setuppathfile, "SmartClientFileInfo");
         }
         //更新智能客户端的文件信息
-        public void UpdatemartClientFilinfo()
+        public void UpdateSmartClientFilinfo()
         {
             UpdateSmartclientTable(m_UFFileInformationXml + "\\U8ERP-SmartClient.xml");
         }

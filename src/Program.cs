@@ -14,8 +14,8 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
     /// </summary>
     public class Program
     {
-        //是否导入智能客户端
-        public static Boolean isimportSmartClient = false;
+        //导入是否结束，结束后进度提示停止
+        public static Boolean isImportDone = false;
         /// <summary>
         /// With "-install" as the first of at least two arguments, the second is the patch name and
         /// the full install path runs, ignoring any switches.
@@ -33,14 +33,14 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
 
             // Stays empty unless at least two arguments are given, so the switch modes below then
             // receive an empty patch name.
-            string m_pathnamespid = "";
+            string m_patchName = "";
             if (args.Length >= 2)
             {
-                m_pathnamespid = args[1].Trim();
+                m_patchName = args[1].Trim();
                 m_install = args[0].Trim();
                 if (m_install == "-install")
                 {
-                    GetFileInfoAllInfos(m_pathnamespid);
+                    GetFileInfoAllInfos(m_patchName);
                     return;
                 }
             }
@@ -74,55 +74,55 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
             // ignored even if also given.
             if (m_patchallfile == "/patchallfile")
             {
-                addFileInfos.ProgramGetFilinfo(m_pathnamespid);
+                addFileInfos.ProgramGetFilinfo(m_patchName);
             }
             else if (m_patchincrease == "patchincrease")
             {
-                addFileInfos.GetAllIncreaseFileInfo(m_pathnamespid);
+                addFileInfos.GetAllIncreaseFileInfo(m_patchName);
             }
             else if (m_interfacechange == "interfacechange")
             {
-                addFileInfos.GetAllInterFaceChangeFileInfo(m_pathnamespid);
+                addFileInfos.GetAllInterFaceChangeFileInfo(m_patchName);
             }
             else if (m_smartclient == "smartclient")
             {
-                addFileInfos.ProgramGetSmartClientFilinfo(m_pathnamespid);
+                addFileInfos.ProgramGetSmartClientFilinfo(m_patchName);
             }
             else if (m_install == "install")
             {
                 addFileInfos.AddSmartClientGuid();
                 try
                 {
-                    // The progress writer loops until isimportSmartClient is true, so that flag
+                    // The progress writer loops until isImportDone is true, so that flag
                     // must be set on both success and failure or the background writer keeps
                     // printing.
-                    ThreadPool.QueueUserWorkItem(new WaitCallback(o => { WriteWaitMessage(m_pathnamespid); }));
-                    addFileInfos.ProgramGetFilinfo(m_pathnamespid);
-                    addFileInfos.GetAllIncreaseFileInfo(m_pathnamespid);
-                    addFileInfos.GetAllInterFaceChangeFileInfo(m_pathnamespid);
-                    addFileInfos.ProgramGetSmartClientFilinfo(m_pathnamespid);
-                    isimportSmartClient = true;
+                    ThreadPool.QueueUserWorkItem(new WaitCallback(o => { WriteWaitMessage(m_patchName); }));
+                    addFileInfos.ProgramGetFilinfo(m_patchName);
+                    addFileInfos.GetAllIncreaseFileInfo(m_patchName);
+                    addFileInfos.GetAllInterFaceChangeFileInfo(m_patchName);
+                    addFileInfos.ProgramGetSmartClientFilinfo(m_patchName);
+                    isImportDone = true;
                 }
                 catch (Exception ex)
                 {
                     // Set before the message box so the progress writer stops even when the import
                     // throws.
-                    isimportSmartClient = true;
+                    isImportDone = true;
                     MessageBox.Show("安装失败，请卸载重装!" + Environment.NewLine + "错误原因：" + ex.Message);
                 }
             }
             else //默认是修复方式 /OnlyAddatch
             {
-                RepairInstallFileInfo repariInstallFileInfo = new RepairInstallFileInfo();
-                repariInstallFileInfo.DeleteAndReAddFilinfo();
-                repariInstallFileInfo.ClientProductUpdateRepair();
+                RepairInstallFileInfo repairInstallFileInfo = new RepairInstallFileInfo();
+                repairInstallFileInfo.DeleteAndReAddFilinfo();
+                repairInstallFileInfo.ClientProductUpdateRepair();
             }
         }
         /// <summary>
         /// Full install path: refresh smart-client records unless this is a client-only machine,
         /// import all file information, then adjust the backup task settings.
         /// </summary>
-        private static void GetFileInfoAllInfos(string m_pathnamespid)
+        private static void GetFileInfoAllInfos(string m_patchName)
         {
             AddAllPatchFileInfos addFileInfos = new AddAllPatchFileInfos();
             Boolean isclient = AddAllPatchFileInfos.IsOnlyClient();
@@ -131,7 +131,7 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
                 try
                 {
                     // A failure here is only logged so the file import below still runs.
-                    addFileInfos.UpdatemartClientFilinfo();
+                    addFileInfos.UpdateSmartClientFilinfo();
                 }
                 catch (System.Exception ex)
                 {
@@ -140,19 +140,19 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
             }
             try
             {
-                ThreadPool.QueueUserWorkItem(new WaitCallback(o => { WriteWaitMessage(m_pathnamespid); }));
+                ThreadPool.QueueUserWorkItem(new WaitCallback(o => { WriteWaitMessage(m_patchName); }));
                 addFileInfos.CopySys64ToSys32();
 
                 //智能安装
-                addFileInfos.ProgramGetFilinfo(m_pathnamespid);
-                addFileInfos.GetAllIncreaseFileInfo(m_pathnamespid);
-                addFileInfos.GetAllInterFaceChangeFileInfo(m_pathnamespid);
-                addFileInfos.ProgramGetSmartClientFilinfo(m_pathnamespid);
-                isimportSmartClient = true;
+                addFileInfos.ProgramGetFilinfo(m_patchName);
+                addFileInfos.GetAllIncreaseFileInfo(m_patchName);
+                addFileInfos.GetAllInterFaceChangeFileInfo(m_patchName);
+                addFileInfos.ProgramGetSmartClientFilinfo(m_patchName);
+                isImportDone = true;
             }
             catch (Exception ex)
             {
-                isimportSmartClient = true;
+                isImportDone = true;
                 Debug.WriteLine("智能安装文件信息:" + ex.Message);
             }
             try
@@ -218,10 +218,10 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
             }
         }
         //执行提示的延时
-        public static void WriteWaitMessage(string m_pathnamespid)
+        public static void WriteWaitMessage(string m_patchName)
         {
             string tmpWaitText;
-            string tmpWaitText2 = "正在导入文件信息库 " + m_pathnamespid + " ";
+            string tmpWaitText2 = "正在导入文件信息库 " + m_patchName + " ";
             Console.Write(tmpWaitText2);
             tmpWaitText = tmpWaitText2;
             do
@@ -238,7 +238,7 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
                         tmpWaitText = tmpWaitText2;
                     }
                 }
-            } while (!isimportSmartClient);
+            } while (!isImportDone);
             Console.WriteLine(Environment.NewLine + "\r\n");
         }
     }

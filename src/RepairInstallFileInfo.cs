@@ -24,14 +24,14 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
         [DllImportAttribute("Kernel32.dll", SetLastError = true)]
         public static extern bool Wow64RevertWow64FsRedirection(IntPtr ptr);
         AddAllPatchFileInfos m_addFileInfos = new AddAllPatchFileInfos();
-        string m_mypathfilepath = AddAllPatchFileInfos.GetU8softroot() + "\\Admin\\MyPatchFileInfo.db";
+        string m_myPatchFileInfo = AddAllPatchFileInfos.GetU8softroot() + "\\Admin\\MyPatchFileInfo.db";
         /// <summary>
         ///U8安装路径下SmartClient中保存着安装方案的安装文件的信息
         /// </summary>
         string m_setuppathfile = AddAllPatchFileInfos.GetU8softroot() + "\\SmartClient\\InstallFiles.db";
 
         //修复智能客户端数据库的路径
-        string m_myNotIntercept = AddAllPatchFileInfos.GetU8softroot() + "\\SmartClient\\InstalledState.db";
+        string m_myInstalledState = AddAllPatchFileInfos.GetU8softroot() + "\\SmartClient\\InstalledState.db";
         string m_myPatchInstalledInfos = AddAllPatchFileInfos.GetU8softroot() + "\\SmartClient\\PatchInstalledInfos.db";
         string m_myPatchMachineRecordInfo = AddAllPatchFileInfos.GetU8softroot() + "\\SmartClient\\PatchMachineRecordInfo.db";
         ///UFIDA\U8\U8EnterpriseEdition\3rdPrograms\UFFileInformation
@@ -52,11 +52,11 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
             else
             {
                 #region  记录文件全信息的数据库
-                if (File.Exists(m_mypathfilepath))
+                if (File.Exists(m_myPatchFileInfo))
                 {
                     // Clearing attributes first lets File.Delete succeed on read-only files.
-                    File.SetAttributes(m_mypathfilepath, FileAttributes.Normal);
-                    File.Delete(m_mypathfilepath);
+                    File.SetAttributes(m_myPatchFileInfo, FileAttributes.Normal);
+                    File.Delete(m_myPatchFileInfo);
                 }
                 #endregion
 
@@ -69,28 +69,28 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
                 #endregion
 
 
-                List<string> allPresatchXmlFileNames = new List<string>();
+                List<string> allPatchXmlFileNames = new List<string>();
                 // Only the top folder is searched; CP files are imported before KB files.
                 string[] cpFiles = Directory.GetFiles(m_UFFileInformationXml, "CP-*.xml", SearchOption.TopDirectoryOnly);
                 string[] kbFiles = Directory.GetFiles(m_UFFileInformationXml, "KB-*.xml", SearchOption.TopDirectoryOnly);
                 foreach (string aCPFile in cpFiles)
                 {
-                    if (File.Exists(aCPFile) && !allPresatchXmlFileNames.Contains(aCPFile))
+                    if (File.Exists(aCPFile) && !allPatchXmlFileNames.Contains(aCPFile))
                     {
-                        allPresatchXmlFileNames.Add(aCPFile);
+                        allPatchXmlFileNames.Add(aCPFile);
                     }
                 }
                 foreach (string aKBFile in kbFiles)
                 {
-                    if (File.Exists(aKBFile) && !allPresatchXmlFileNames.Contains(aKBFile))
+                    if (File.Exists(aKBFile) && !allPatchXmlFileNames.Contains(aKBFile))
                     {
-                        allPresatchXmlFileNames.Add(aKBFile);
+                        allPatchXmlFileNames.Add(aKBFile);
                     }
                 }
-                foreach (string aPath in allPresatchXmlFileNames)
+                foreach (string aPath in allPatchXmlFileNames)
                 {
                     //智能客户端设置
-                    Program.isimportSmartClient = false;
+                    Program.isImportDone = false;
                     string aFileName = Path.GetFileName(aPath);
                     // Strips the four-character ".xml" extension to get the patch name, e.g.
                     // "CP-1.xml" becomes "CP-1".
@@ -103,11 +103,11 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
                         m_addFileInfos.GetAllIncreaseFileInfo(m_FileNameNoExtension);
                         m_addFileInfos.GetAllInterFaceChangeFileInfo(m_FileNameNoExtension);
                         m_addFileInfos.ProgramGetSmartClientFilinfo(m_FileNameNoExtension);
-                        Program.isimportSmartClient = true;
+                        Program.isImportDone = true;
                     }
                     catch (Exception ex)
                     {
-                        Program.isimportSmartClient = true;
+                        Program.isImportDone = true;
                         Debug.WriteLine("DeleteAndReAddFilinfo::" + m_FileNameNoExtension + " " + ex.Message);
                     }
                 }
@@ -125,12 +125,12 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
         /// 等待文件删除，在指定时间后就删除成功
         /// </summary>
         /// <param name="FilePath">文件路径</param>
-        /// <param name="TimeSunBreakInterVal">时间毫秒数</param>
-        private void DeleteFileWaitTimeInterVal(string FilePath, int TimeSunBreakInterVal)
+        /// <param name="TimeOutInterVal">时间毫秒数</param>
+        private void DeleteFileWaitTimeInterVal(string FilePath, int TimeOutInterVal)
         {
             Boolean ifexistsDeleteFile = false;
-            int aTimeSunBreakInterVal = TimeSunBreakInterVal;
-            int tmptiemstep = 0;
+            int aTimeSunBreakInterVal = TimeOutInterVal;
+            int waitedTime = 0;
             do
             {
                 try
@@ -149,12 +149,12 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
                 catch (System.Exception ex)
                 {
                     ifexistsDeleteFile = false;
-                    tmptiemstep = tmptiemstep + 5000;
+                    waitedTime = waitedTime + 5000;
                     Debug.WriteLine("DeleteFileWaitTimeInterVal" + ex.Message);
                     Thread.Sleep(5000);
                     // With 300000 the loop ends after 61 failed attempts, once 305000 exceeds the
                     // limit.
-                    if (aTimeSunBreakInterVal < tmptiemstep)
+                    if (aTimeSunBreakInterVal < waitedTime)
                     {
                         ifexistsDeleteFile = true;
                     }
