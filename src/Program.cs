@@ -220,23 +220,15 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
         //执行提示的延时
         public static void WriteWaitMessage(string m_patchName)
         {
-            string tmpWaitText;
-            string tmpWaitText2 = "正在导入文件信息库 " + m_patchName + " ";
-            Console.Write(tmpWaitText2);
-            tmpWaitText = tmpWaitText2;
+            Console.Write("正在导入文件信息库 " + m_patchName + " ");
             do
             {
                 // The loop condition is checked only after each 30 iterations, so stopping can lag
                 // by up to 30 seconds.
                 for (int i = 0; i < 30; ++i)
                 {
-                    tmpWaitText = ">";
                     Thread.Sleep(1000);
-                    Console.Write(tmpWaitText);
-                    if (i == 29)
-                    {
-                        tmpWaitText = tmpWaitText2;
-                    }
+                    Console.Write(">");
                 }
             } while (!isImportDone);
             Console.WriteLine(Environment.NewLine + "\r\n");

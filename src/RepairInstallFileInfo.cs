@@ -129,7 +129,6 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
         private void DeleteFileWaitTimeInterVal(string FilePath, int TimeOutInterVal)
         {
             Boolean ifexistsDeleteFile = false;
-            int aTimeSunBreakInterVal = TimeOutInterVal;
             int waitedTime = 0;
             do
             {
@@ -154,7 +153,7 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
                     Thread.Sleep(5000);
                     // With 300000 the loop ends after 61 failed attempts, once 305000 exceeds the
                     // limit.
-                    if (aTimeSunBreakInterVal < waitedTime)
+                    if (TimeOutInterVal < waitedTime)
                     {
                         ifexistsDeleteFile = true;
                     }
